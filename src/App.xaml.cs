@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace UninstallerWPF
+{
+    public partial class App : Application
+    {
+    }
+}
