@@ -295,9 +295,9 @@ namespace UninstallerWPF
                     .ToList();
             });
 
-            // Binds the complete list. The status line counts entries after duplicates are
-            // removed.
-            ActualizarGrid(fullAppList);
+            // Applies the search box text to the new list. The status line counts all entries after
+            // duplicates are removed.
+            TxtBuscar_TextChanged(this.txtBuscar, new TextChangedEventArgs(TextBox.TextChangedEvent, UndoAction.None));
             this.lblEstado.Text = $"{fullAppList.Count} applications found";
             this.btnDesinstalar.IsEnabled = true;
             this.txtBuscar.IsEnabled = true;
@@ -777,8 +777,8 @@ namespace UninstallerWPF
                     }
                     if (chkLimpiarResiduos.IsChecked == true)
                     {
-                        // Cleanup here runs only after the uninstaller was launched and exited.
-                        // When the uninstaller is missing or fails, EjecutarDesinstaladorWin32
+                        // Cleanup here runs only after the uninstaller exited with success. When
+                        // the uninstaller is missing or fails to launch, EjecutarDesinstaladorWin32
                         // makes its own cleanup offer.
                         LimpiarArchivosResiduales(selectedApp);
                     }
@@ -942,11 +942,20 @@ namespace UninstallerWPF
                 var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -Command \"Remove-AppxPackage -Package '" + app.PackageFullName.Replace("\"", "").Replace("'", "''") + "'\"")
                 {
                     CreateNoWindow = true,
-                    UseShellExecute = false
+                    UseShellExecute = false,
+                    RedirectStandardError = true
                 };
                 using (var p = Process.Start(psi))
                 {
+                    // PowerShell exits with a nonzero code when Remove-AppxPackage reports an
+                    // error, and that error text is shown instead of the success message.
+                    string errores = p?.StandardError.ReadToEnd() ?? "";
                     p?.WaitForExit();
+                    if (p != null && p.ExitCode != 0)
+                    {
+                        MessageBox.Show("Error removing Microsoft Store application: " + errores.Trim(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                     MessageBox.Show($"The application '{app.DisplayName}' was successfully removed.", "Completed", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
@@ -985,10 +994,10 @@ namespace UninstallerWPF
         }
 
         /// <summary>
-        /// Returns true once the launched uninstaller has exited. Returns false when its executable
-        /// is missing or launching throws; in both false cases the user may remove the orphaned
-        /// registry entry instead. The exit code is not read, so true means only that the
-        /// uninstaller ran.
+        /// Returns true once the launched uninstaller has exited with success. Returns false when it
+        /// exits with an error code, for example when the user cancels it. Also returns false when
+        /// its executable is missing or launching throws; in those two cases the user may remove
+        /// the orphaned registry entry instead.
         /// </summary>
         private bool EjecutarDesinstaladorWin32(InstalledApp app, bool silencioso)
         {
@@ -1020,10 +1029,11 @@ namespace UninstallerWPF
                             }
                             arguments += " /qn /norestart";
                         }
-                        else if (app.UninstallString.ToLower().Contains("inno") || app.DisplayName.ToLower().Contains("setup"))
+                        else if (app.UninstallString.ToLower().Contains("inno") || app.DisplayName.ToLower().Contains("setup") || System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(command), @"^unins\d+\.exe$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
-                            // Commands containing "inno", or names containing "setup", get this
-                            // installer family's very-silent switches. Anything else gets /S.
+                            // Commands containing "inno" or naming this installer family's
+                            // unins000.exe, or names containing "setup", get its very-silent
+                            // switches. Anything else gets /S.
                             arguments += " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
                         }
                         else
@@ -1072,9 +1082,10 @@ namespace UninstallerWPF
                 using (Process? p = Process.Start(psi))
                 {
                     // Waits only for the process that was started. p is null when the shell
-                    // started no new process.
+                    // started no new process. Windows Installer's 3010 and 1641 mean success with
+                    // a restart required or started.
                     p?.WaitForExit();
-                    return true;
+                    return p == null || p.ExitCode == 0 || p.ExitCode == 3010 || p.ExitCode == 1641;
                 }
             }
             catch (Exception ex)

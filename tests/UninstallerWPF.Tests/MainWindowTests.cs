@@ -166,6 +166,9 @@ namespace UninstallerWPF.Tests
                 string salida = Path.Combine(carpeta, "args.txt");
                 File.WriteAllText(script, "@echo off\r\n>\"%~dp0args.txt\" echo %*\r\n");
                 var app = new MainWindow.InstalledApp { DisplayName = "Sample App", UninstallString = "\"" + script + "\" /log" };
+                string cancelado = Path.Combine(carpeta, "cancel.cmd");
+                File.WriteAllText(cancelado, "@exit 1602\r\n");
+                var appCancelada = new MainWindow.InstalledApp { DisplayName = "Sample App", UninstallString = "\"" + cancelado + "\"" };
 
                 EnVentana(ventana =>
                 {
@@ -176,6 +179,7 @@ namespace UninstallerWPF.Tests
                     app.QuietUninstallString = "\"" + script + "\" /quiet";
                     Assert.True((bool)Llamar(ventana, "EjecutarDesinstaladorWin32", app, true)!);
                     Assert.Equal("/quiet", File.ReadAllText(salida).Trim());
+                    Assert.False((bool)Llamar(ventana, "EjecutarDesinstaladorWin32", appCancelada, false)!);
                 });
             }
             finally
