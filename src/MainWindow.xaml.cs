@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
@@ -229,9 +228,8 @@ namespace UninstallerWPF
         }
 
         /// <summary>
-        /// Rewrites the whole file each time using the English keys. IsChecked is a nullable bool,
-        /// so it is written as "True" or "False". An unset state would write an empty value, which
-        /// the loader skips.
+        /// Rewrites the whole file each time using the English keys. IsChecked is written as
+        /// "True" or "False".
         /// </summary>
         private void GuardarConfiguracion()
         {
@@ -766,7 +764,7 @@ namespace UninstallerWPF
             }
             else
             {
-                bool exitoDesinst = EjecutarDesinstaladorWin32(selectedApp, (bool)chkSilencioso.IsChecked);
+                bool exitoDesinst = EjecutarDesinstaladorWin32(selectedApp, chkSilencioso.IsChecked);
                 if (exitoDesinst)
                 {
                     // The second close runs after the uninstaller has exited, before leftovers are
