@@ -396,8 +396,8 @@ namespace UninstallerWPF
                             // EstimatedSize is in kilobytes, so 2048 becomes 2,097,152 bytes.
                             // Zero, negative or non-numeric values fall through to measuring the
                             // folder.
-                            object? estServiceObj = subKey.GetValue("EstimatedSize");
-                            if (estServiceObj != null && long.TryParse(estServiceObj.ToString(), out long kbVal) && kbVal > 0)
+                            object? estimatedSizeObj = subKey.GetValue("EstimatedSize");
+                            if (estimatedSizeObj != null && long.TryParse(estimatedSizeObj.ToString(), out long kbVal) && kbVal > 0)
                             {
                                 sizeBytes = kbVal * 1024;
                             }
@@ -641,9 +641,8 @@ namespace UninstallerWPF
 
         private string DeducirCarpetaInstalacion(string uninstallString)
         {
-            string cmd, args;
-            SepararComandoYArgumentos(uninstallString, out cmd, out args);
-            args = "";
+            SepararComandoYArgumentos(uninstallString, out string cmd, out _);
+            string carpeta = "";
             try
             {
                 if (File.Exists(cmd))
@@ -651,13 +650,14 @@ namespace UninstallerWPF
                     var dir = Path.GetDirectoryName(cmd);
                     if (!string.IsNullOrEmpty(dir) && !dir.Equals(Path.GetPathRoot(dir), StringComparison.OrdinalIgnoreCase))
                     {
-                        args = dir;
+                        carpeta = dir;
                     }
                 }
             }
             catch { }
-            return args;
+            return carpeta;
         }
+
         /// <summary>
         /// Clearing ItemsSource first makes the grid rebind even when the same list object is
         /// assigned again, as happens when the search box is emptied.
@@ -1105,7 +1105,7 @@ namespace UninstallerWPF
         /// <summary>
         /// Candidates are the install folder plus folders named after the display name under
         /// Roaming and Local AppData. Each is used only if it exists and passes
-        /// EsRutaSeguraParaBorrar. failedFolders collects the names of files that could not be
+        /// EsRutaSeguraParaBorrar. failedFiles collects the names of files that could not be
         /// deleted; deletedFolders lists the folders removed.
         /// </summary>
         private void LimpiarArchivosResiduales(InstalledApp app)
@@ -1133,7 +1133,7 @@ namespace UninstallerWPF
             }
             catch { }
 
-            var failedFolders = new List<string>();
+            var failedFiles = new List<string>();
             var deletedFolders = new List<string>();
 
             // Distinct stops the same folder being processed twice when two candidates are equal.
@@ -1141,7 +1141,7 @@ namespace UninstallerWPF
             {
                 if (EsRutaSeguraParaBorrar(folder))
                 {
-                    BorrarDirectorioRecursivo(folder, failedFolders);
+                    BorrarDirectorioRecursivo(folder, failedFiles);
                     // The top folder is removed only if the recursive pass left it empty. A folder
                     // still holding locked files is neither deleted nor listed.
                     if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
@@ -1157,11 +1157,11 @@ namespace UninstallerWPF
 
             // Any locked file replaces the success message. Only the first five names are shown,
             // so 8 locked files show five names and "... and 3 more."
-            if (failedFolders.Count > 0)
+            if (failedFiles.Count > 0)
             {
-                var firstFewFiles = string.Join("\n", failedFolders.Take(5));
-                if (failedFolders.Count > 5) firstFewFiles += $"\n... and {failedFolders.Count - 5} more.";
-                MessageBox.Show($"Leftover files were cleaned up, but {failedFolders.Count} file(s) are currently locked:\n\n{firstFewFiles}\n\nThey will be removed on the next system restart.",
+                var firstFewFiles = string.Join("\n", failedFiles.Take(5));
+                if (failedFiles.Count > 5) firstFewFiles += $"\n... and {failedFiles.Count - 5} more.";
+                MessageBox.Show($"Leftover files were cleaned up, but {failedFiles.Count} file(s) are currently locked:\n\n{firstFewFiles}\n\nThey will be removed on the next system restart.",
                     "Locked Files", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             else if (deletedFolders.Count > 0)
@@ -1239,8 +1239,8 @@ namespace UninstallerWPF
                 if (full.Equals(pf, StringComparison.OrdinalIgnoreCase) || full.Equals(pf86, StringComparison.OrdinalIgnoreCase))
                     return false;
 
-                string docs = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd(Path.DirectorySeparatorChar);
-                if (full.Equals(docs, StringComparison.OrdinalIgnoreCase)) return false;
+                string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd(Path.DirectorySeparatorChar);
+                if (full.Equals(userProfile, StringComparison.OrdinalIgnoreCase)) return false;
 
                 return true;
             }
