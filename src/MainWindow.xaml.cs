@@ -278,14 +278,14 @@ namespace UninstallerWPF
                 // Registry entries come first, so on a tie in the score below they win over Store
                 // entries with the same name.
                 listTotal.AddRange(ObtenerAppsRegistro());
+                listTotal.AddRange(ObtenerAppsStore());
+
+                // Sort alphabetically and clean duplicates.
                 // Entries with exactly the same DisplayName (case-sensitive) collapse to one. Each
                 // scores 4 for an install folder, 2 for a known size and 1 for a version, and the
                 // highest wins. For example, an entry with a folder and a version (5) beats one
                 // with a size and a version (3). OrderByDescending is stable, so ties keep scan
                 // order: 64-bit, 32-bit, current user, then Store.
-                listTotal.AddRange(ObtenerAppsStore());
-
-                // Sort alphabetically and clean duplicates
                 return listTotal
                     .GroupBy(a => a.DisplayName)
                     .Select(g => g.OrderByDescending(x => (string.IsNullOrWhiteSpace(x.InstallLocation) ? 0 : 4) + (x.SizeBytes > 0 ? 2 : 0) + (string.IsNullOrWhiteSpace(x.DisplayVersion) ? 0 : 1)).First())
@@ -365,7 +365,7 @@ namespace UninstallerWPF
                                 instLoc = DeducirCarpetaInstalacion(rawUninst ?? "");
                             }
 
-                            // Verificación de disco duro estándar y redirección automática de disco (E :, D :, etc.)
+                            // Verificación de disco duro estándar y redirección automática de disco (E:, D:, etc.)
                             if (!string.IsNullOrWhiteSpace(instLoc))
                             {
                                 // Strips whitespace, surrounding quotes and trailing slashes. For

@@ -1,8 +1,8 @@
 /*
- * Tests through MainWindow's own code, one per job that runs without a dialog. They create the
- * window on an STA thread without showing it, so its constructor runs but Loaded, and with it the
- * scan and the update check, does not. No test reaches a MessageBox.Show line. All tests stay in
- * this one class so they never run in parallel over the shared settings.ini.
+ * Tests through MainWindow's own code, one per feature that runs without a dialog. They create
+ * the window on an STA thread without showing it, so its constructor runs but Loaded, and with it
+ * the scan and the update check, does not. No test reaches a MessageBox.Show line. All tests stay
+ * in this one class so they never run in parallel over the shared settings.ini.
  */
 using System;
 using System.Collections.Generic;
